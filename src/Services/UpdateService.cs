@@ -72,7 +72,7 @@ namespace RenlaTor.Services
         {
             try
             {
-                var json = await _httpClient.GetStringAsync("https://updates.signer-service.example/digital-signature/version.json");
+                var json = await _httpClient.GetStringAsync(Environment.GetEnvironmentVariable("RENLATOR_UPDATE_URL") ?? "https://updates.signer-service.example/digital-signature/version.json");
                 return JsonConvert.DeserializeObject<VersionInfo>(json);
             }
             catch(Exception ex) {

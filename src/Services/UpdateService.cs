@@ -3,6 +3,7 @@ using System.Net.Http;
 using System.Windows.Forms;
 using Newtonsoft.Json;
 using System.IO;
+using System.Threading.Tasks;
 using RenlaTor.Models;
 
 namespace RenlaTor.Services
@@ -17,7 +18,7 @@ namespace RenlaTor.Services
             _httpClient.Timeout = TimeSpan.FromSeconds(30);
         }
 
-        public async System.Threading.Tasks.Task CheckForUpdateAsync(bool showNoUpdateMessage = false)
+        public async Task CheckForUpdateAsync(bool showNoUpdateMessage = false)
         {
             try
             {
@@ -68,7 +69,7 @@ namespace RenlaTor.Services
             }
         }
 
-        private async System.Threading.Tasks.Task<VersionInfo> GetServerVersionInfoAsync()
+        private async Task<VersionInfo> GetServerVersionInfoAsync()
         {
             try
             {
@@ -102,7 +103,7 @@ namespace RenlaTor.Services
             return GetCurrentVersion().ToString();
         }
 
-        private async System.Threading.Tasks.Task DownloadAndInstallUpdateAsync(VersionInfo versionInfo)
+        private async Task DownloadAndInstallUpdateAsync(VersionInfo versionInfo)
         {
             try
             {
@@ -117,7 +118,7 @@ namespace RenlaTor.Services
 
                     var progressBar = new ProgressBar
                     {
-                        Style = System.Windows.Forms.ProgressBarStyle.Marquee,
+                        Style = ProgressBarStyle.Marquee,
                         Dock = DockStyle.Bottom
                     };
 
